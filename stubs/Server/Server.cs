@@ -68,8 +68,8 @@ public static class Server
         app.MapPost("/connect/", async (HttpRequest r) =>
         {
             var form = await r.ReadFormAsync();
-            var name = form["name"].ToString().Trim();
-            var device = devices.Values.FirstOrDefault(d => d.UserCode == form["code"].ToString().Trim().ToUpperInvariant() && d.Expires > DateTime.UtcNow);
+            string name = form["name"].ToString().Trim(), code = form["code"].ToString().Trim().ToUpperInvariant();
+            var device = devices.Values.FirstOrDefault(d => d.UserCode == code && d.Expires > DateTime.UtcNow);
             if (device == null || name == "") return Results.Content("Неверный код или пустое имя.", "text/plain; charset=utf-8", null, 400);
             device.Username = name;
             return Results.Content("Вход подтверждён, вернитесь в игру.", "text/plain; charset=utf-8");
