@@ -26,16 +26,21 @@ namespace VelreTix
         static string TokenFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.Create), "VelreTix", "token");
 
-        internal static void ReadToken() => Token = File.Exists(TokenFile) ? File.ReadAllText(TokenFile).Trim() : null;
+        internal static void ReadToken()
+        {
+            var file = TokenFile;
+            Token = File.Exists(file) ? File.ReadAllText(file).Trim() : null;
+        }
 
         // Answers whether the file was written; when not, the token lasts this run only.
         internal static bool SaveToken(string token)
         {
             Token = token;
+            var file = TokenFile;
             try
             {
-                if (token == null) File.Delete(TokenFile);
-                else { Directory.CreateDirectory(Path.GetDirectoryName(TokenFile)); File.WriteAllText(TokenFile, token); }
+                if (token == null) File.Delete(file);
+                else { Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllText(file, token); }
                 return true;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return false; }

@@ -80,8 +80,9 @@ public static class Server
         {
             if (User(r) is not string name) return Error(401, "Нужен вход.");
             string hash = (string)body["hash"], difficulty = (string)body["difficulty"];
+            var score = (long)body["score"];
             if (!levels.Any(l => l.Hash == hash)) return Unknown();
-            var best = scores.GetOrAdd((hash, difficulty), _ => new()).AddOrUpdate(name, (long)body["score"], (_, old) => Math.Max(old, (long)body["score"]));
+            var best = scores.GetOrAdd((hash, difficulty), _ => new()).AddOrUpdate(name, score, (_, old) => Math.Max(old, score));
             return Results.Json(new { rank = Board(hash, difficulty).FindIndex(s => s.Key == name) + 1, score = best });
         });
         return app;
