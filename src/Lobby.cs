@@ -311,9 +311,9 @@ namespace VelreTix
                     var response = await Service.Json("/api/game/token", new JObject { ["deviceCode"] = device }, false, token);
                     if ((string)response["status"] == "linked")
                     {
-                        bool storedForCrossplay = Service.SaveToken((string)response["accessToken"]);
+                        bool tokenSaved = Service.SaveToken((string)response["accessToken"]);
                         username = (string)response["username"];
-                        status = storedForCrossplay ? "Аккаунт привязан." : "Вход действует до выхода из игры.";
+                        status = tokenSaved ? "Аккаунт привязан." : "Вход действует до выхода из игры.";
                         return;
                     }
                 }
