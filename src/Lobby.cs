@@ -115,9 +115,9 @@ namespace VelreTix
             if (windowsFont) { face = windowsFont; textMaterial = windowsFont.material; }
             surfaceMaterial = Resources.FindObjectsOfTypeAll<Material>().FirstOrDefault(m => m.name == "UINoGlow");
             var rect = menu.transform as RectTransform;
-            var height = -rect.rect.height / 2f;
+            var bottom = -rect.rect.height / 2f;
             // Placed 3 units above the menu's bottom edge: a height of 80 gives y = -37.
-            entry = Button(rect, 0, height + 3, 33, 5.5f, "VelreTix", Open, true);
+            entry = Button(rect, 0, bottom + 3, 33, 5.5f, "VelreTix", Open, true);
             Log("Главное меню: кнопка VelreTix добавлена.");
         }
 
